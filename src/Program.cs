@@ -211,14 +211,11 @@ namespace Client
                             Output = ("IN," + Words[0] + "," + Words[1] + "," + Words[2]);
 
                             //Run the Argument Assign Loop
-                            foreach (string word in Words)
+                            for (int Index = 3; Index < Words.Length; Index++)
                             {
-                                // Words other than the first three are appended to the last argument.
-                                if (word != Words[0] && word != Words[1] && word != Words[2])
-                                {
-                                    if (word.Contains(" ")) { break; }
-                                    Output = (Output + " " + word);
-                                }
+                                // Words after the first three are appended to the last argument.
+                                if (Words[Index].Contains(" ")) { break; }
+                                Output = (Output + " " + Words[Index]);
                             }
 
                             break;
@@ -244,11 +241,12 @@ namespace Client
         public static ClientInfo ReceiveMessage(ClientInfo Info)
         {
             byte[] Buffer = new byte[Client.ReceiveBufferSize];
-            Client.Receive(Buffer, 0, Buffer.Length, SocketFlags.None);
+            // A receive of nothing means the server closed the connection.
+            if (Client.Receive(Buffer, 0, Buffer.Length, SocketFlags.None) == 0) { throw new SocketException(); }
 
             // The whole buffer is decoded, not just the bytes received, so everything after the
             // last comma is padding and is never read by index.
-            string[] Preliminary = Encoding.ASCII.GetString(Buffer, 0, Buffer.Length).Split(',');
+            string[] Preliminary = Encoding.UTF8.GetString(Buffer, 0, Buffer.Length).Split(',');
 
             switch (Preliminary[0])
             {
@@ -290,10 +288,6 @@ namespace Client
             ClientInfo Info = new ClientInfo();
             try
             {
-                // The first message is parsed here but never displayed or acted on; the loop
-                // handles only later messages.
-                Info = ReceiveMessage(Info);
-
                 while (true)
                 {
                     // The return value can be ignored because Info is the same object and is

@@ -111,6 +111,8 @@ namespace Client
             while (Client.Connected == true)
             {
                 string ToBeSent = Console.ReadLine();
+                // The end of input ends the chat.
+                if (ToBeSent == null) { break; }
                 if (ToBeSent.Length >= 1)
                 {
                     // A leading '/' marks a command and selects the instruction format.
